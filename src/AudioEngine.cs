@@ -79,13 +79,13 @@ internal sealed class AudioEngine : IDisposable
     private volatile bool disposed, monitorRunning;
     private float peak;
 
-    // Capture thread: the mic as mono at the engine rate, into micLink.
+    // Capture thread -> cable thread (mono mic), cable thread -> headphones (stereo at their rate).
     private readonly Link micLink, monitorLink;
-    private readonly StreamResampler micRs, monitorRs;
+    private readonly StreamResampler micRs, monitorRs;   // mic to the engine rate; engine to the headphones' rate
     private readonly bool micFloat;
-    private float[] micMono = new float[0], micRsOut;
 
-    // Cable thread buffers; monitor thread buffers.
+    // The capture thread's, the cable thread's and the headphones thread's buffers.
+    private float[] micMono = new float[0], micRsOut;
     private float[] mic = new float[0], sounds = new float[0], monMix = new float[0], cableBuf = new float[0], monRsOut;
     private float[] monIn = new float[0], monBuf = new float[0];
 
@@ -296,7 +296,15 @@ internal sealed class AudioEngine : IDisposable
         using WaveStream reader = ext == ".wav" ? new WaveFileReader(file)
             : ext == ".aif" || ext == ".aiff" ? new AiffFileReader(file)
             : new MediaFoundationReader(file);
-        var sp = reader.ToSampleProvider();
+        // ToSampleProvider takes plain PCM and float only, so an extensible WAV (24-bit, more
+        // channels) is read as the plain format its sub-format names: the GUID's first two bytes,
+        // 6 bytes into the extra data, are that format's tag.
+        var f = reader.WaveFormat;
+        var sp = f.Encoding == WaveFormatEncoding.Extensible && f is WaveFormatExtraData xf
+            ? new RawSourceWaveStream(reader, xf.ExtraData[6] == (int)WaveFormatEncoding.IeeeFloat
+                ? WaveFormat.CreateIeeeFloatWaveFormat(f.SampleRate, f.Channels)
+                : new WaveFormat(f.SampleRate, f.BitsPerSample, f.Channels)).ToSampleProvider()
+            : reader.ToSampleProvider();
         int ch = sp.WaveFormat.Channels, srcRate = sp.WaveFormat.SampleRate;
         var buf = new float[srcRate * ch];
         var data = new float[1 << 16];

@@ -76,9 +76,10 @@ app.Map("/api/remote", async (HttpContext ctx) =>
     try
     {
         var buf = new byte[4096];
+        using var end = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, app.Lifetime.ApplicationStopping);
         while (true)
         {
-            var r = await ws.ReceiveAsync(buf, ctx.RequestAborted);
+            var r = await ws.ReceiveAsync(buf, end.Token);
             if (r.MessageType == WebSocketMessageType.Close) break;
             if (r.MessageType == WebSocketMessageType.Text && Encoding.UTF8.GetString(buf, 0, r.Count).Contains("\"ping\""))
             {
