@@ -43,16 +43,18 @@ internal static class Audio
         return to > from ? Math.Sqrt(sum / (to - from)) : 0;
     }
 
-    // Seconds of sound (blocks of 10 ms above a small level), and the pitch from its zero crossings.
+    // Seconds of sound (blocks of 10 ms above a small level), and the pitch from the zero crossings.
     public static (double Seconds, double Hz) Sound(float[] s, int rate)
     {
-        int block = rate / 100, loud = 0, crossings = 0;
+        int block = rate / 100, loud = 0, crossings = 0, first = 0, last = 0;
         for (int b = 0; b + block <= s.Length; b += block)
+            if (Rms(s, b, b + block) >= 0.01) loud++;
+        for (int i = 1; i < s.Length; i++)
         {
-            if (Rms(s, b, b + block) < 0.01) continue;
-            loud++;
-            for (int i = b + 1; i < b + block; i++) if (s[i - 1] < 0 && s[i] >= 0) crossings++;
+            if (s[i - 1] >= 0 || s[i] < 0 || s[i] - s[i - 1] < 0.005) continue;
+            if (crossings++ == 0) first = i;
+            last = i;
         }
-        return (loud / 100.0, loud > 0 ? crossings / (loud / 100.0) : 0);
+        return (loud / 100.0, crossings > 1 ? (crossings - 1) * (double)rate / (last - first) : 0);
     }
 }

@@ -6,7 +6,10 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 tmp=$(mktemp -d)
 trap 'rm -rf "$tmp"' EXIT
 bash "$root/stubs/winapi/build.sh" "$tmp/lib" || exit 1
-dotnet build "$root/stubs/CassieServer" -nologo -v q || exit 1
+dotnet build "$root/stubs/CassieServer" -nologo -v q -clp:ErrorsOnly || exit 1
+# The build that the server stand-in offers to "Check for updates": this one at a higher version.
+dotnet build "$root/src/MicSoundboard.csproj" -p:Version=99.0.0 -o "$tmp/update" -nologo -v q -clp:ErrorsOnly || exit 1
+export APP_UPDATE_BUILD="$tmp/update/MicSoundboard.exe"
 export LD_LIBRARY_PATH="$tmp/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export XDG_CONFIG_HOME="$tmp/config" AUDIO_DEVICES_DIR="$tmp/devices"
 export CASSIE_SERVER_DIR="$root/stubs/CassieServer"
