@@ -17,7 +17,7 @@ export LD_LIBRARY_PATH="$root/stubs/winapi/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PA
 
 server_args=(--urls "http://127.0.0.1:$port" --pads "$pads")
 [[ -n ${APP_UPDATE_FILE:-} ]] && server_args+=(--app "$APP_UPDATE_FILE")
-dotnet run --no-build --project "$root/stubs/CassieServer" -- "${server_args[@]}" > "$tmp/cassie-server.log" 2>&1 &
+dotnet "$root/stubs/CassieServer/bin/Debug/net10.0/CassieServer.dll" "${server_args[@]}" > "$tmp/cassie-server.log" 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 echo "CASSIE server stand-in: http://127.0.0.1:$port (log: $tmp/cassie-server.log); devices: $AUDIO_DEVICES_DIR"

@@ -13,6 +13,7 @@ using NAudio.Wave.SampleProviders;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
+builder.WebHost.UseShutdownTimeout(TimeSpan.FromSeconds(2));   // open sockets do not hold up a stop
 var app = builder.Build();
 app.UseWebSockets();
 
@@ -76,10 +77,9 @@ app.Map("/api/remote", async (HttpContext ctx) =>
     try
     {
         var buf = new byte[4096];
-        using var end = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, app.Lifetime.ApplicationStopping);
         while (true)
         {
-            var r = await ws.ReceiveAsync(buf, end.Token);
+            var r = await ws.ReceiveAsync(buf, ctx.RequestAborted);
             if (r.MessageType == WebSocketMessageType.Close) break;
             if (r.MessageType == WebSocketMessageType.Text && Encoding.UTF8.GetString(buf, 0, r.Count).Contains("\"ping\""))
             {
