@@ -90,22 +90,37 @@ public class ServerTests
     }
 
     [Fact]
-    public void A_recorded_take_is_fetched_and_plays_from_memory_into_the_cable()
+    public void A_recorded_take_is_announced_and_the_next_start_picks_it_up_for_play_last()
     {
-        Audio.Write(Audio.Wav("Microphone"), 48000, 1, (0, 1.0), (600, 1.0), (0, 3.0));
-        using var w = With(s => s.Tabs![0].Entries.AddRange([Voice("record", "Rec"), Voice("playlast", "Last")]));
-        Trigger(w, "Rec");
-        Assert.True(TestEnv.PumpUntil(() => Live(w).Contains("● RECORDING"), 3000), Live(w));
-        TestEnv.Pump(2500);
-        Trigger(w, "Rec");
-        Assert.True(TestEnv.PumpUntil(() => Live(w).StartsWith("CASSIE recording ready"), 8000), Live(w));
-        Assert.Equal("CASSIE recording ready (1.0 s): \"(recording of 1.0 s)\". Press your \"Play last\" key.", Live(w));
-        Trigger(w, "Last");
-        Assert.Equal("Playing the last CASSIE recording: \"(recording of 1.0 s)\"", w.Status);
-        TestEnv.Pump(1500);
-        var (cable, rate) = Audio.Read(Audio.Wav("CABLE Input"));
-        Assert.InRange(Audio.Sound(cable, rate).Hz, 590, 610);
-        Assert.InRange(Audio.Sound(cable, rate).Seconds, 0.95, 1.1);
+        var (url, server) = CassieServer.StartNew();
+        try
+        {
+            Audio.Write(Audio.Wav("Microphone"), 48000, 1, (0, 1.0), (600, 1.0), (0, 3.0));
+            void Entries(AppSettings s) { s.ServerUrl = url; s.Tabs![0].Entries.AddRange([Voice("record", "Rec"), Voice("playlast", "Last")]); }
+            using (var w = With(Entries))
+            {
+                Trigger(w, "Last");
+                Assert.True(TestEnv.PumpUntil(() => w.Status == "The CASSIE server has no recording yet."), w.Status);
+                Trigger(w, "Rec");
+                Assert.True(TestEnv.PumpUntil(() => Live(w).Contains("● RECORDING"), 3000), Live(w));
+                TestEnv.Pump(2500);
+                Trigger(w, "Rec");
+                Assert.True(TestEnv.PumpUntil(() => Live(w).StartsWith("CASSIE recording ready"), 8000), Live(w));
+                Assert.Equal("CASSIE recording ready (1.0 s): \"(recording of 1.0 s)\". Press your \"Play last\" key.", Live(w));
+            }
+            // The next start's Connect / test picks the waiting take up quietly; Play last then plays it from memory.
+            File.Delete(Audio.Wav("Microphone"));
+            using var again = With(s => s.ServerUrl = url);
+            Assert.True(TestEnv.PumpUntil(() => again.Get<LastRecording>("lastRec") != null), again.Status);
+            Assert.StartsWith("✔ Connected", again.Get<Label>("serverLabel").Text);
+            Trigger(again, "Last");
+            Assert.Equal("Playing the last CASSIE recording: \"(recording of 1.0 s)\"", again.Status);
+            TestEnv.Pump(1500);
+            var (cable, rate) = Audio.Read(Audio.Wav("CABLE Input"));
+            Assert.InRange(Audio.Sound(cable, rate).Hz, 590, 610);
+            Assert.InRange(Audio.Sound(cable, rate).Seconds, 0.95, 1.1);
+        }
+        finally { server.Kill(); }
     }
 
     [Fact]

@@ -42,6 +42,27 @@ public class SoundTests
     }
 
     [Fact]
+    public void A_playing_sound_follows_its_volume_slider_and_stops_on_stop_all()
+    {
+        var tone = Path.Combine(dir, "long.wav");
+        Audio.WriteTone(tone, 440, 3.0, 48000, 1);
+        using var w = WithEntry(tone, 100);
+        w.Click("▶ Play");
+        TestEnv.Pump(500);
+        w.Get<TrackBar>("clipVolBar").Value = 50;
+        TestEnv.Pump(500);
+        w.Click("■ Stop all");
+        Assert.Equal("Stopped all sounds.", w.Status);
+        TestEnv.Pump(500);
+        var (cable, rate) = Audio.Read(Audio.Wav("CABLE Input"));
+        Assert.InRange(Audio.Sound(cable, rate).Seconds, 0.8, 1.2);
+        Assert.InRange(cable.Max(), 0.24, 0.26);                      // 0.5 × 100 % × 50 %, then half that
+        var start = Array.FindIndex(cable, x => x != 0);
+        Assert.InRange(cable.Skip(start + rate * 7 / 10).Max(), 0.12, 0.13);
+        Assert.Equal(50, w.Settings.Tabs![0].Entries[0].Volume);
+    }
+
+    [Fact]
     public void The_mic_reaches_the_cable_only_while_it_is_sent_and_moves_the_meter()
     {
         Audio.WriteTone(Audio.Wav("Microphone"), 1000, 1.0, 48000, 1);

@@ -41,12 +41,14 @@ internal static class TestEnv
     }
 
     // Runs `act` on the dialog titled `title` once a modal loop has opened it.
-    public static void WhenOpen(string title, Action<Form> act)
+    public static void WhenOpen(string title, Action<Form> act) => WhenOpen(f => f.Text == title, act);
+
+    public static void WhenOpen(Func<Form, bool> match, Action<Form> act)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == title && x.Visible);
+            var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && match(x));
             if (f == null) return;
             timer.Dispose();
             act(f);

@@ -5,6 +5,10 @@ public class WindowTests
 
     public WindowTests() => TestEnv.Fresh();
 
+    private static string DefaultsFile => Path.Combine(Environment.GetEnvironmentVariable("AUDIO_DEVICES_DIR")!, "defaults.txt");
+    private static string Defaults() => File.ReadAllText(DefaultsFile);
+    private static string Line(string role, string name, string flow = "capture") => $"{flow}\t{role}\t{Audio.DeviceId(name)}";
+
     [Fact]
     public void The_window_opens_on_the_stand_in_devices_and_runs_into_the_cable()
     {
@@ -87,8 +91,6 @@ public class WindowTests
     [Fact]
     public void Cable_output_is_the_default_mic_while_the_box_is_ticked_and_the_window_open()
     {
-        string Defaults() => File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("AUDIO_DEVICES_DIR")!, "defaults.txt"));
-        string Line(string role, string name) => $"capture\t{role}\t{Audio.DeviceId(name)}";
         using (var w = new Window())
         {
             foreach (var role in new[] { "console", "multimedia", "communications" }) Assert.Contains(Line(role, "CABLE Output"), Defaults());
@@ -103,5 +105,23 @@ public class WindowTests
         }
         Assert.Contains(Line("console", "Microphone"), Defaults());
         Assert.Contains(Line("communications", "Microphone"), Defaults());
+    }
+
+    [Fact]
+    public void A_start_gives_back_the_mic_a_killed_run_took_and_moves_the_speaker_off_the_cable()
+    {
+        var s = AppSettings.Load();
+        s.UseCableAsDefault = false;
+        s.RestoreConsoleId = Audio.DeviceId("Microphone");
+        s.Save();
+        File.WriteAllLines(DefaultsFile, new[] { "console", "multimedia", "communications" }.Select(r => Line(r, "CABLE Output"))
+            .Append(Line("console", "CABLE Input", "render")));
+        using var w = new Window();
+        foreach (var role in new[] { "console", "multimedia", "communications" })
+        {
+            Assert.Contains(Line(role, "Microphone"), Defaults());
+            Assert.Contains(Line(role, "Headphones", "render"), Defaults());
+        }
+        Assert.Null(w.Settings.RestoreConsoleId);
     }
 }
