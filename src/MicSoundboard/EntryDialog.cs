@@ -6,9 +6,6 @@ namespace MicSoundboard;
 /// </summary>
 internal sealed class EntryDialog : Form
 {
-    private static readonly string[] AudioExtensions =
-        { ".wav", ".mp3", ".m4a", ".aac", ".wma", ".flac", ".aif", ".aiff" };
-
     private static readonly string[] Kinds = { SoundEntry.KindSound, SoundEntry.KindLive, SoundEntry.KindRecord, SoundEntry.KindPlayLast };
     private static readonly string[] KindLabels = { "Sound file", "Live voice", "Record voice", "Play last recording" };
     private const string ServerDefault = "(server default)";
@@ -247,7 +244,7 @@ internal sealed class EntryDialog : Form
         using var dlg = new OpenFileDialog
         {
             Title = "Choose a sound",
-            Filter = "Audio files|" + string.Join(";", AudioExtensions.Select(x => "*" + x)) + "|All files|*.*",
+            Filter = "Audio files|" + string.Join(";", MainForm.AudioExtensions.Select(x => "*" + x)) + "|All files|*.*",
         };
         if (dlg.ShowDialog(this) == DialogResult.OK) fileBox.Text = dlg.FileName;
     }

@@ -26,7 +26,7 @@ internal sealed class MainForm : Form
     private const int FirstTabHotkeyId = 200;   // + tab index (200..)
     private const int FirstSoundHotkeyId = 2000; // + sound index
 
-    private static readonly string[] AudioExtensions =
+    internal static readonly string[] AudioExtensions =
         { ".wav", ".mp3", ".m4a", ".aac", ".wma", ".flac", ".aif", ".aiff" };
 
     [DllImport("user32.dll", SetLastError = true)]

@@ -20,17 +20,7 @@ namespace NAudio.CoreAudioApi
 
     public enum AudioClientShareMode { Shared, Exclusive }
 
-    public struct PropertyKey
-    {
-        public Guid formatId;
-        public int propertyId;
-
-        public PropertyKey(Guid formatId, int propertyId)
-        {
-            this.formatId = formatId;
-            this.propertyId = propertyId;
-        }
-    }
+    public struct PropertyKey { }
 
     public class MMDeviceEnumerator : IDisposable
     {
@@ -105,8 +95,6 @@ namespace NAudio.CoreAudioApi
 
         internal MMDeviceCollection(List<MMDevice> devices) => this.devices = devices;
 
-        public int Count => devices.Count;
-        public MMDevice this[int index] => devices[index];
         public IEnumerator<MMDevice> GetEnumerator() => devices.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -126,7 +114,6 @@ namespace NAudio.CoreAudioApi
         public string ID { get; }
         public string FriendlyName { get; }
         public DataFlow DataFlow { get; }
-        public DeviceState State => DeviceState.Active;
         public AudioClient AudioClient => new AudioClient(Rate);
         public void Dispose() { }
     }

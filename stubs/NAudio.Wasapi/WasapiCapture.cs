@@ -14,11 +14,7 @@ namespace NAudio.CoreAudioApi
         private Thread thread;
         private volatile bool recording;
 
-        public WasapiCapture(MMDevice captureDevice) : this(captureDevice, false) { }
-
-        public WasapiCapture(MMDevice captureDevice, bool useEventSync) : this(captureDevice, useEventSync, 100) { }
-
-        public WasapiCapture(MMDevice captureDevice, bool useEventSync, int audioBufferMillisecondsLength)
+        public WasapiCapture(MMDevice captureDevice)
         {
             device = captureDevice;
             WaveFormat = device.AudioClient.MixFormat;
