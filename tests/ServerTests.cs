@@ -36,6 +36,8 @@ public class ServerTests
         var label = w.Get<Label>("serverLabel");
         w.Click("Connect / test");
         Assert.Equal("Paste the CASSIE server URL first (run_cassie.sh prints it).", label.Text);
+        TestEnv.Find<CheckBox>(w.Form, "Allow remote sounds (the web page's Remote tab plays its pads through this mic)").Checked = true;
+        Assert.Equal("Remote sounds: set the server URL first.", w.Get<Label>("remoteLabel").Text);
 
         box.Text = CassieServer.Url.Substring("http://".Length) + "/";
         w.Click("Connect / test");

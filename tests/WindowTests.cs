@@ -56,6 +56,35 @@ public class WindowTests
     }
 
     [Fact]
+    public void A_combo_another_app_holds_is_reported_and_the_headphone_keys_nudge_only_the_headphones()
+    {
+        var s = AppSettings.Load();
+        s.Tabs![0].Entries.Add(new SoundEntry { Id = "e", Name = "Horn", FileName = "/none.wav", Hotkey = CtrlF9 });
+        s.MonitorUpHotkey = new Hotkey { Modifiers = 0x0002, Key = (int)Keys.F8 };
+        s.Save();
+        Assert.True(RegisterHotKey((IntPtr)1, 1, CtrlF9.Modifiers, (uint)CtrlF9.Key));   // another app's window
+        try
+        {
+            using var w = new Window();
+            w.Click("Clear hotkey");                                // registers again, with nothing selected
+            Assert.Equal("Another app already uses these hotkeys, pick different ones: Horn", w.Status);
+            w.Send(0x0312, 92, 0x0002 | (int)Keys.F8 << 16);
+            Assert.Equal("Headphone volume: 70%  (only what you hear; the cable is unchanged)", w.Status);
+            Assert.Equal(70, w.Get<TrackBar>("monitorVolBar").Value);
+            TestEnv.Pump(500);
+            Assert.InRange(Audio.Sound(Audio.Read(Audio.Wav("Headphones")).Left, 48000).Seconds, 0.1, 0.2);
+            Assert.Equal(0, Audio.Sound(Audio.Read(Audio.Wav("CABLE Input")).Left, 48000).Seconds);
+        }
+        finally { UnregisterHotKey((IntPtr)1, 1); }
+    }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
+
+    [Fact]
     public void A_captured_combo_is_taken_from_where_it_was_and_a_chord_fires_by_its_message()
     {
         var s = AppSettings.Load();
