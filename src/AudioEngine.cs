@@ -320,19 +320,8 @@ internal sealed class AudioEngine : IDisposable
                 data[n++] = buf[i * ch + (ch > 1 ? 1 : 0)];
             }
         }
-        if (srcRate == rate)
-        {
-            Array.Resize(ref data, n);
-            return data;
-        }
-        var rs = new StreamResampler(srcRate, rate, 2);
-        float[] a = null, b = null;
-        int x = rs.Process(data, n / 2, ref a);
-        int y = rs.Flush(ref b);
-        var o = new float[(x + y) * 2];
-        Array.Copy(a, o, x * 2);
-        Array.Copy(b, 0, o, x * 2, y * 2);
-        return o;
+        Array.Resize(ref data, n);
+        return Pcm16.Resample(data, n / 2, srcRate, rate);
     }
 
     // A clip with the id of one already playing replaces it, so it starts over; cues (id null) overlap.

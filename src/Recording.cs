@@ -42,8 +42,14 @@ internal static class Pcm16
         var f = new float[frames * 2];
         for (int i = 0; i < frames * 2; i++)
             f[i] = (short)(pcm[2 * i] | pcm[2 * i + 1] << 8) / 32768f;
-        if (engineRate == 48000) return f;
-        var rs = new StreamResampler(48000, engineRate, 2);
+        return Resample(f, frames, 48000, engineRate);
+    }
+
+    // A whole interleaved stereo clip at another rate.
+    public static float[] Resample(float[] f, int frames, int rate, int engineRate)
+    {
+        if (engineRate == rate) return f;
+        var rs = new StreamResampler(rate, engineRate, 2);
         float[] a = null, b = null;
         int n = rs.Process(f, frames, ref a);
         // Flush emits the tail the streaming resampler still holds, so the clip end is not cut
