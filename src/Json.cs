@@ -11,8 +11,9 @@ internal static class Json
         => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() : null;
 
-    // The items of an array property as a list, or an empty list when it is missing or not an array.
+    // The items of an array property as a list, or an empty list when the element is not an object,
+    // the property is missing, or its value is not an array.
     public static IEnumerable<JsonElement> Items(JsonElement e, string name)
-        => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array
+        => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array
             ? v.EnumerateArray().ToList() : new List<JsonElement>();
 }
