@@ -1404,10 +1404,10 @@ internal sealed class MainForm : Form
         if (entry.IsSound) engine?.Preload([entry.FileName]);
 
         // An entry that is no longer a voice toggle can't keep a live session running.
-        var wasLive = entry.Kind is "live" or "record";
+        var isLive = entry.Kind is "live" or "record";
         // A live or record entry that keeps its kind keeps its running session. The new settings
         // take effect on the next start.
-        if (liveSession?.Entry == entry && !wasLive) StopLive(beep: true);
+        if (liveSession?.Entry == entry && !isLive) StopLive(beep: true);
         var index = Entries.IndexOf(entry);
         RefreshList(index);
         RegisterAllHotkeys();
