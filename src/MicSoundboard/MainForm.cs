@@ -1274,12 +1274,12 @@ internal sealed class MainForm : Form
     private string Describe(SoundEntry s)
     {
         if (s.IsSound) return s.FileName;
-        if (s.Kind == "playlast") return "Plays the last live recording (instantly, from memory)";
+        if (s.Kind == SoundEntry.KindPlayLast) return "Plays the last live recording (instantly, from memory)";
         var c = s.Cassie ?? new CassieSettings();
         var ck = c.Ckpt == null ? "default checkpoint" : serverOptions?.Checkpoints.FirstOrDefault(x => x.Id == c.Ckpt)?.Label ?? c.Ckpt;
         var parts = new List<string>
         {
-            (s.Kind == "record" ? "Record " : "Live ") + VoiceName(s) + " (toggle)",
+            (s.Kind == SoundEntry.KindRecord ? "Record " : "Live ") + VoiceName(s) + " (toggle)",
             ck,
             c.Voice,
             IsCelebEntry(s) ? "SFX " + (c.Preset ?? "none") : "filter " + c.Filter,
@@ -1360,7 +1360,7 @@ internal sealed class MainForm : Form
     private void AddEntryDialog()
     {
         var tab = CurrentTab;
-        var entry = new SoundEntry { Id = NewId(), Volume = 100, Kind = "sound" };
+        var entry = new SoundEntry { Id = NewId(), Volume = 100, Kind = SoundEntry.KindSound };
         using (var dlg = new EntryDialog(entry, serverOptions, FetchOptionsAsync, isNew: true))
         {
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
@@ -1404,7 +1404,7 @@ internal sealed class MainForm : Form
         if (entry.IsSound) engine?.Preload([entry.FileName]);
 
         // An entry that is no longer a voice toggle can't keep a live session running.
-        var isLive = entry.Kind is "live" or "record";
+        var isLive = entry.Kind is SoundEntry.KindLive or SoundEntry.KindRecord;
         // A live or record entry that keeps its kind keeps its running session. The new settings
         // take effect on the next start.
         if (liveSession?.Entry == entry && !isLive) StopLive(beep: true);
@@ -1445,18 +1445,18 @@ internal sealed class MainForm : Form
 
     private void Trigger(SoundEntry s)
     {
-        var isLiveKind = s.Kind is "live" or "record";
+        var isLiveKind = s.Kind is SoundEntry.KindLive or SoundEntry.KindRecord;
         // Pressing the key of the live entry that is already on only switches it off. It does not
         // first silence every other sound.
         if (settings.OneAtATime && !(isLiveKind && liveSession != null && liveSession.Entry == s))
             SilenceOthers(isLiveKind);
         switch (s.Kind)
         {
-            case "live":
-            case "record":
+            case SoundEntry.KindLive:
+            case SoundEntry.KindRecord:
                 ToggleLive(s);
                 break;
-            case "playlast":
+            case SoundEntry.KindPlayLast:
                 PlayLast(s);
                 break;
             default:
@@ -1790,7 +1790,7 @@ internal sealed class MainForm : Form
             return;
         }
 
-        var record = e.Kind == "record";
+        var record = e.Kind == SoundEntry.KindRecord;
         Uri uri;
         try
         {
