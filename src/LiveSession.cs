@@ -101,14 +101,13 @@ internal sealed class LiveSession
 
     private async Task RunAsync()
     {
-        void EmitState(string type, string text = null) => Emit(type, text);
         try
         {
             while (!cts.IsCancellationRequested)
             {
                 // The "connecting" type is sent on every attempt; the text tells a first connect
                 // from a reconnect.
-                EmitState("connecting", failures > 0 ? "reconnecting" : "connecting");
+                Emit("connecting", failures > 0 ? "reconnecting" : "connecting");
                 var ws = new ClientWebSocket();
                 var conn = CancellationTokenSource.CreateLinkedTokenSource(cts.Token);
                 Task<bool> recv = null;
@@ -129,7 +128,7 @@ internal sealed class LiveSession
                     Touch();
                     Volatile.Write(ref connectedAt, Environment.TickCount64);
                     await SendText(ws, startJson, conn.Token);
-                    EmitState("connected");
+                    Emit("connected");
                     recv = ReceiveLoop(ws, conn.Token);
 
                     // False means capture stopped first, so stop is sent and the final reply
