@@ -83,7 +83,7 @@ internal sealed class StreamResampler
             int phase = (int)r;
             // Guards frac*Phases rounding up to Phases, which would read past the last table row.
             if (phase >= Phases) phase = Phases - 1;
-            float frac2 = (float)(r - phase);
+            float phaseFrac = (float)(r - phase);
             int tA = phase * taps, tB = tA + taps;
             int s = (ipos - half + 1) * ch;       // first tap aligns with the start of the kernel row
             if (ch == 1)
@@ -91,7 +91,7 @@ internal sealed class StreamResampler
                 float acc = 0;
                 for (int k = 0; k < taps; k++)
                 {
-                    float w = table[tA + k] + frac2 * (table[tB + k] - table[tA + k]);
+                    float w = table[tA + k] + phaseFrac * (table[tB + k] - table[tA + k]);
                     acc += hist[s + k] * w;
                 }
                 output[o++] = acc;
@@ -101,7 +101,7 @@ internal sealed class StreamResampler
                 float accL = 0, accR = 0;
                 for (int k = 0; k < taps; k++)
                 {
-                    float w = table[tA + k] + frac2 * (table[tB + k] - table[tA + k]);
+                    float w = table[tA + k] + phaseFrac * (table[tB + k] - table[tA + k]);
                     accL += hist[s + 2 * k] * w;
                     accR += hist[s + 2 * k + 1] * w;
                 }
@@ -115,7 +115,7 @@ internal sealed class StreamResampler
                     float acc = 0;
                     for (int k = 0; k < taps; k++)
                     {
-                        float w = table[tA + k] + frac2 * (table[tB + k] - table[tA + k]);
+                        float w = table[tA + k] + phaseFrac * (table[tB + k] - table[tA + k]);
                         acc += hist[s + k * ch + c] * w;
                     }
                     output[o++] = acc;
