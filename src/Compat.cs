@@ -94,13 +94,13 @@ internal static class Compat
     extension(WebSocket ws)
     {
         public Task SendAsync(ReadOnlyMemory<byte> data, WebSocketMessageType type, bool endOfMessage, CancellationToken ct)
-            => ws.SendAsync(MemoryMarshalSegment(data), type, endOfMessage, ct);
+            => ws.SendAsync(ToSegment(data), type, endOfMessage, ct);
 
         public Task<WebSocketReceiveResult> ReceiveAsync(Memory<byte> buffer, CancellationToken ct)
-            => ws.ReceiveAsync(MemoryMarshalSegment(buffer), ct);
+            => ws.ReceiveAsync(ToSegment(buffer), ct);
     }
 
-    private static ArraySegment<byte> MemoryMarshalSegment(ReadOnlyMemory<byte> m)
+    private static ArraySegment<byte> ToSegment(ReadOnlyMemory<byte> m)
         => System.Runtime.InteropServices.MemoryMarshal.TryGetArray(m, out var s) ? s : new ArraySegment<byte>(m.ToArray());
 }
 #endif
